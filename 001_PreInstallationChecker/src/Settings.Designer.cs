@@ -15,7 +15,7 @@ namespace PreInstallationChecker.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("VARHUB_PROD")]
+        [global::System.Configuration.DefaultSettingValueAttribute("DRARIMEX_PROD")]
         public string CurrentEnvironment {
             get {
                 return ((string)(this["CurrentEnvironment"]));

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PreInstallationChecker
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -34,7 +34,7 @@ namespace PreInstallationChecker
 
             foreach (string name in key.GetSubKeyNames())
             {
-                if (name != _agentProductName)
+                if (!string.Equals(name, _agentProductName, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }

@@ -38,7 +38,7 @@ namespace Servers
 
                     //Server Open Business
                     result.ServerOpenBusinessUriPath = "https://api.intermediary-test.example/swagger/index.html";
-                    result.ServerOpenBusinessBackEndUriPath = "https://api.intermediary-test.example/swagger/index.html";
+                    result.ServerOpenBusinessBackEndUriPath = "https://api.intermediary-test.example";
 
                     //Token
                     result.ServerToken_UriPath = "https://identity.intermediary-test.example";

@@ -17,6 +17,9 @@ namespace PreInstallationChecker.Tests
     /// </summary>
     public class ServerChecksTests : IDisposable
     {
+        // the test file that ships with the program, copied beside the tests
+        private static readonly string fileToUpload = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Files", "FileTestUpload.txt");
+
         private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
         private readonly string _serverUriPath;
         private readonly HubServer.Server _server;
@@ -81,7 +84,6 @@ namespace PreInstallationChecker.Tests
             string token = JsonConvert.DeserializeObject<TokenResponseModel>(await responseGetToken.Content.ReadAsStringAsync()).token;
             Assert.False(string.IsNullOrEmpty(token));
 
-            string fileToUpload = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Files", "FileTestUpload.txt");
             GenericResponse responseFileUpload = await GenericHttpRequests.PostURIAsync(new Uri(_serverUriPath + "/api/UtilityCheck/Upload"), UploadContent(fileToUpload), token);
             Assert.Equal(HttpStatusCode.OK, responseFileUpload.StatusCode);
             Assert.Equal(File.ReadAllBytes(fileToUpload), File.ReadAllBytes(Path.Combine(_folder, "FileTestUpload.txt")));
@@ -94,7 +96,6 @@ namespace PreInstallationChecker.Tests
         [Fact]
         public async Task Upload_WithoutToken_IsRefused()
         {
-            string fileToUpload = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Files", "FileTestUpload.txt");
             GenericResponse responseFileUpload = await GenericHttpRequests.PostURIAsync(new Uri(_serverUriPath + "/api/UtilityCheck/Upload"), UploadContent(fileToUpload), string.Empty);
             Assert.Equal(HttpStatusCode.Unauthorized, responseFileUpload.StatusCode);
             Assert.StartsWith("statuscode=401", responseFileUpload.Message);

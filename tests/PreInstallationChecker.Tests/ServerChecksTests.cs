@@ -18,7 +18,7 @@ namespace PreInstallationChecker.Tests
     public class ServerChecksTests : IDisposable
     {
         // the test file that ships with the program, copied beside the tests
-        private static readonly string fileToUpload = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Files", "FileTestUpload.txt");
+        private static readonly string _fileToUpload = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Files", "FileTestUpload.txt");
 
         private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
         private readonly string _serverUriPath;
@@ -49,12 +49,12 @@ namespace PreInstallationChecker.Tests
         /// <summary>
         /// The test file as SendUploadRequestAsync builds it
         /// </summary>
-        private static MultipartFormDataContent UploadContent(string fileToUpload)
+        private static MultipartFormDataContent UploadContent()
         {
             var content = new MultipartFormDataContent();
-            var fileContent = new ByteArrayContent(File.ReadAllBytes(fileToUpload));
+            var fileContent = new ByteArrayContent(File.ReadAllBytes(_fileToUpload));
             fileContent.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse("multipart/form-data");
-            content.Add(fileContent, "file", Path.GetFileName(fileToUpload));
+            content.Add(fileContent, "file", Path.GetFileName(_fileToUpload));
             return content;
         }
 
@@ -84,9 +84,9 @@ namespace PreInstallationChecker.Tests
             string token = JsonConvert.DeserializeObject<TokenResponseModel>(await responseGetToken.Content.ReadAsStringAsync()).token;
             Assert.False(string.IsNullOrEmpty(token));
 
-            GenericResponse responseFileUpload = await GenericHttpRequests.PostURIAsync(new Uri(_serverUriPath + "/api/UtilityCheck/Upload"), UploadContent(fileToUpload), token);
+            GenericResponse responseFileUpload = await GenericHttpRequests.PostURIAsync(new Uri(_serverUriPath + "/api/UtilityCheck/Upload"), UploadContent(), token);
             Assert.Equal(HttpStatusCode.OK, responseFileUpload.StatusCode);
-            Assert.Equal(File.ReadAllBytes(fileToUpload), File.ReadAllBytes(Path.Combine(_folder, "FileTestUpload.txt")));
+            Assert.Equal(File.ReadAllBytes(_fileToUpload), File.ReadAllBytes(Path.Combine(_folder, "FileTestUpload.txt")));
 
             GenericResponse responseFileDownload = await GenericHttpRequests.GetURIAsync(new Uri(_serverUriPath + "/api/UtilityCheck/Download?fileName=result_pack_20210101000100000000.zip"), token);
             Assert.Equal(HttpStatusCode.OK, responseFileDownload.StatusCode);
@@ -96,7 +96,7 @@ namespace PreInstallationChecker.Tests
         [Fact]
         public async Task Upload_WithoutToken_IsRefused()
         {
-            GenericResponse responseFileUpload = await GenericHttpRequests.PostURIAsync(new Uri(_serverUriPath + "/api/UtilityCheck/Upload"), UploadContent(fileToUpload), string.Empty);
+            GenericResponse responseFileUpload = await GenericHttpRequests.PostURIAsync(new Uri(_serverUriPath + "/api/UtilityCheck/Upload"), UploadContent(), string.Empty);
             Assert.Equal(HttpStatusCode.Unauthorized, responseFileUpload.StatusCode);
             Assert.StartsWith("statuscode=401", responseFileUpload.Message);
         }

@@ -70,7 +70,7 @@ namespace HubServer
             bool isGet = request.HttpMethod == "GET";
             try
             {
-                if (isGet && _pages.Any(page => string.Equals(page, path, StringComparison.OrdinalIgnoreCase)))
+                if (isGet && _pages.Any(page => IsPath(path, page)))
                     Write(response, "text/html", Encoding.UTF8.GetBytes("<html><body>" + path + "</body></html>"));
                 else if (!isGet && IsPath(path, "/api/Token"))
                     IssueToken(request, response);

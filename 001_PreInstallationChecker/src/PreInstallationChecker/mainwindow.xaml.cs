@@ -678,9 +678,9 @@ namespace PreInstallationChecker
             DirectoryInfo parentDirInfo = dirInfo.Parent;
 
             string filter = string.Format("{0}", dirName);
-            DirectoryInfo[] dirsApp = parentDirInfo.GetDirectories(filter);
+            DirectoryInfo[] dirsApp = parentDirInfo == null ? new[] { dirInfo } : parentDirInfo.GetDirectories(filter);
 
-            if (dirsApp.Length > 0)
+            if (dirsApp.Length > 0 && File.Exists(Path.Combine(dirsApp[0].FullName, "Agent.exe")))
             {
                 DirectoryInfo dirInfoApp = dirsApp[0];
                 FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(Path.Combine(dirInfoApp.FullName, "Agent.exe"));

@@ -433,7 +433,7 @@ namespace PreInstallationChecker
 
                 string msg = string.Format("Send GetAccessToken Request\n");
                 txtLoggingArea.Text += msg;
-                responseGetToken = await GenericHttpRequests.PostURIAsync(uri, content, (string)null);
+                responseGetToken = await GenericHttpRequests.PostURIAsync(uri, content, null);
                 if (responseGetToken.StatusCode != System.Net.HttpStatusCode.OK)
                 {
                     isOkRequest = false;
